@@ -129,12 +129,11 @@ namespace InventorRegistration
             string regPath = @"Software\Autodesk\Inventor\Current Version";
             try
             {
-                // If the key is absent OpenSubKey returns null and the GetValue call below throws
-                // NullReferenceException, which neither catch here handles.
+                // If the key is absent OpenSubKey returns null, and its values read as empty.
                 RegistryKey key = Registry.CurrentUser.OpenSubKey(regPath);
 
                 // Attempt to get the RegistryVersion for the current user
-                string RegistryVersion = (string)key.GetValue("RegistryVersion", string.Empty);
+                string RegistryVersion = (key == null) ? string.Empty : (string)key.GetValue("RegistryVersion", string.Empty);
                 // The value is expected as "RegistryVersion" followed by a dotted version. A major
                 // below 10 returns early, ignoring LastVersionRun entirely.
                 if (RegistryVersion.StartsWith("RegistryVersion"))
@@ -159,12 +158,12 @@ namespace InventorRegistration
                 }
 
                 // Get the LastVersionRun hcku
-                string LastVersionRunHCKU = (string)key.GetValue("LastVersionRun",
+                string LastVersionRunHCKU = (key == null) ? string.Empty : (string)key.GetValue("LastVersionRun",
                                 string.Empty);
 
                 // Get the same value from HKLM to fall back on when HKCU has none.
                 RegistryKey key2 = Registry.LocalMachine.OpenSubKey(regPath);
-                string LastVersionRun = (string)key2.GetValue("LastVersionRun",
+                string LastVersionRun = (key2 == null) ? string.Empty : (string)key2.GetValue("LastVersionRun",
                                 string.Empty);
 
                 // HKCU takes precedence
@@ -413,12 +412,11 @@ namespace InventorRegistration
         }
         internal void Uninstall()
         {
-            // Same version gate as Install, so the add-in is unregistered only when the last
-            // version run passes the rules.
+            // No version gate here: the host version last run may have changed since Install, and
+            // the add-in must not be left registered.
             AddInRegistrationExeInfo.Unregister(m_info);
 
-            if (Utils.RulesSupportVersion(Utils.LastInventorVersionRun(), m_info.SupportedVersions))
-                m_info.Unregister();
+            m_info.Unregister();
         }
         internal void Register(string forVersion)
         {

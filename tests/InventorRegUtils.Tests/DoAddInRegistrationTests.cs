@@ -26,7 +26,7 @@ namespace InventorRegUtils.Tests
         }
 
         [Fact]
-        public void InstallAndUninstall_WriteAndRemoveTheEntryButLeaveAnUnsupportedHostAlone()
+        public void InstallAndUninstall_WriteAndRemoveTheEntryButInstallLeavesAnUnsupportedHostAlone()
         {
             TestRegistry.RecordHostRun("RegistryVersion45.0.0", "45.0.0", "45.0.0");
             using (RecordingInfo info = new RecordingInfo())
@@ -37,7 +37,7 @@ namespace InventorRegUtils.Tests
 
                 Assert.Equal(0, Utils.DoAddInRegistration(new[] { "/UNINSTALL" }, info));
                 Assert.Null(TestRegistry.OpenClsid(info.GuidString));
-                Assert.Equal(0, info.UnregisterCalls);
+                Assert.Equal(1, info.UnregisterCalls);
             }
         }
 

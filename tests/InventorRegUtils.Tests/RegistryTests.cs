@@ -26,10 +26,15 @@ namespace InventorRegUtils.Tests
         }
 
         [Fact]
-        public void LastInventorVersionRun_ThrowsWhenTheHostNeverRan()
+        public void LastInventorVersionRun_ReadsAnAbsentKeyAsEmpty()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(TestRegistry.HostPath, false);
-            Assert.Throws<NullReferenceException>(() => Utils.LastInventorVersionRun());
+            TestRegistry.RecordHostRun("RegistryVersion25.0", "25.0.0", "24.0.0");
+            Registry.CurrentUser.DeleteSubKeyTree(TestRegistry.HostPath);
+            Assert.Equal("24.0.0", Utils.LastInventorVersionRun());
+
+            TestRegistry.RecordHostRun("RegistryVersion25.0", "25.0.0", "24.0.0");
+            Registry.LocalMachine.DeleteSubKeyTree(TestRegistry.HostPath);
+            Assert.Equal("25.0.0", Utils.LastInventorVersionRun());
         }
 
         [Fact]
