@@ -149,6 +149,7 @@ namespace InventorRegistration
                         {
                             // The major is returned with two empty parts, e.g. "9..", so both
                             // minor and patch are wildcards when rules are checked.
+                            key.Close();
                             return segments[0] + ".." ;
                         }
                     }
@@ -160,11 +161,13 @@ namespace InventorRegistration
                 // Get the LastVersionRun hcku
                 string LastVersionRunHCKU = (key == null) ? string.Empty : (string)key.GetValue("LastVersionRun",
                                 string.Empty);
+                if (key != null) key.Close();
 
                 // Get the same value from HKLM to fall back on when HKCU has none.
                 RegistryKey key2 = Registry.LocalMachine.OpenSubKey(regPath);
                 string LastVersionRun = (key2 == null) ? string.Empty : (string)key2.GetValue("LastVersionRun",
                                 string.Empty);
+                if (key2 != null) key2.Close();
 
                 // HKCU takes precedence
                 if (LastVersionRunHCKU == string.Empty && LastVersionRun != string.Empty)
