@@ -158,8 +158,8 @@ namespace InventorRegistration
 
                 }
 
-                // Get the LastVersionRun hcku
-                string LastVersionRunHCKU = (key == null) ? string.Empty : (string)key.GetValue("LastVersionRun",
+                // Get the LastVersionRun hkcu
+                string LastVersionRunHKCU = (key == null) ? string.Empty : (string)key.GetValue("LastVersionRun",
                                 string.Empty);
                 if (key != null) key.Close();
 
@@ -170,10 +170,10 @@ namespace InventorRegistration
                 if (key2 != null) key2.Close();
 
                 // HKCU takes precedence
-                if (LastVersionRunHCKU == string.Empty && LastVersionRun != string.Empty)
-                    LastVersionRunHCKU = LastVersionRun;
+                if (LastVersionRunHKCU == string.Empty && LastVersionRun != string.Empty)
+                    LastVersionRunHKCU = LastVersionRun;
 
-                return LastVersionRunHCKU;
+                return LastVersionRunHKCU;
             }
             catch (ArgumentException)
             {
@@ -349,11 +349,11 @@ namespace InventorRegistration
             {
                 description.SetValue("", info.DescriptiveName);
             }
-            using (RegistryKey implementedCateories = baseKey.CreateSubKey("Implemented Categories"))
+            using (RegistryKey implementedCategories = baseKey.CreateSubKey("Implemented Categories"))
             {
                 // The empty subkey named by this GUID marks the class as an add-in registration
                 // exe.
-                implementedCateories.CreateSubKey(Utils.InventorAddInRegistrationExeGuidStr);
+                implementedCategories.CreateSubKey(Utils.InventorAddInRegistrationExeGuidStr);
             }
             using (RegistryKey localServer32 = baseKey.CreateSubKey("LocalServer32"))
             {
